@@ -23,7 +23,7 @@ namespace Belvalio.Core.Components
     public static class IsolatedProcess
     {
         public static ProcessResult Run(string exe, IEnumerable<string> args,
-            string? workDir = null, int timeoutMs = 600_000)
+            string? workDir = null, int timeout = 600_000)
         {
             var full = Path.GetFullPath(exe);
             if (!AppPaths.IsInsideSandbox(full))
@@ -78,7 +78,7 @@ namespace Belvalio.Core.Components
 
             // On timeout the whole process tree is killed, because tools may spawn children;
             // output gathered so far is dropped with the exception.
-            if (!proc.WaitForExit(timeoutMs))
+            if (!proc.WaitForExit(timeout))
             {
                 try { proc.Kill(entireProcessTree: true); } catch { /* 已经退出 */ }
                 throw new TimeoutException("组件运行超时。");

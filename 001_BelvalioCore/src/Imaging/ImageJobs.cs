@@ -26,7 +26,7 @@ public static class ImageJobs
     public static ImageFacts Inspect(string path)
     {
         // Identify reads only the header, so size and metadata come without decoding the pixels.
-        var info = Image.Identify(path);
+        var info = Image.Identify(path, out IImageFormat? format);
         var exif = info.Metadata.ExifProfile;
         var fi = new FileInfo(path);
         return new ImageFacts
@@ -38,7 +38,7 @@ public static class ImageJobs
             HasExif = exif is not null,
             HasGps = exif is not null
                      && exif.Values.Any(v => v.Tag == ExifTag.GPSLatitude),
-            Format = (info.Metadata.DecodedImageFormat?.Name ?? Path.GetExtension(path).Trim('.')).ToUpperInvariant()
+            Format = (format?.Name ?? Path.GetExtension(path).Trim('.')).ToUpperInvariant()
         };
     }
 

@@ -1,0 +1,30 @@
+using Belvalio.Core;
+
+// AppPaths.Root is one static that most jobs read, so test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Belvalio.Core.Tests;
+
+/// <summary>A fresh folder for one test, with the app's own data folder inside it.</summary>
+public abstract class Sandbox : IDisposable
+{
+    protected readonly string Dir = Directory.CreateTempSubdirectory("belvalio-").FullName;
+
+    protected Sandbox() => AppPaths.Root = Path.Combine(Dir, "appdata");
+
+    protected string PathOf(params string[] parts) => Path.Combine([Dir, .. parts]);
+
+    /// <summary>Writes a text file, making its folder first.</summary>
+    protected string Write(string relative, string text = "x")
+    {
+        var path = PathOf(relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    public virtual void Dispose()
+    {
+        try { Directory.Delete(Dir, true); } catch { }
+    }
+}
