@@ -159,7 +159,7 @@ public partial class DupCompareWindow : Window
             if (kind == PreviewKind.Image)
             {
                 var bmp = path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)
-                    ? PdfPagePreview.Render(path, pageIndex: 5, maxLongEdge: 1400)
+                    ? PdfPagePreview.Render(path, pageIndex: 0, maxLongEdge: 1400)
                     : PreviewBitmap.FromFile(path);
                 // A null render is turned into an exception so that it takes the same failure path
                 // as a thrown error.

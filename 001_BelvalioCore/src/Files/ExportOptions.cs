@@ -19,5 +19,5 @@ namespace Belvalio.Core.Files
         LastWrite = 1 << 6,
     }
 
-    public enum NameCaseMode { Keep, Lower, Upper }
+    public enum NameCaseMode { None, Lower, Upper }
 }

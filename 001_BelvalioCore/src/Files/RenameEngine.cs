@@ -78,28 +78,34 @@ public static class RenameEngine
         static int Depth(string path) => TrimSlash(path).Count(c => c == Path.DirectorySeparatorChar || c == Path.AltDirectorySeparatorChar);
         // Files go first, then directories from deepest to shallowest. A parent folder is renamed
         // only after its contents, so the stored source paths of inner items stay valid.
-        foreach (var plan in plans
-                     .Where(p => p.CanWrite)
-                     .OrderBy(p => p.Source.IsDirectory ? 1 : 0)
-                     .ThenByDescending(p => Depth(p.Source.FullPath)))
+        try
         {
-            var dest = plan.NewFullPath;
-            if (plan.Source.IsDirectory)
-                MoveDirectory(plan.Source.FullPath, dest);
-            else
-                MoveFile(plan.Source.FullPath, dest);
-
-            // Undo items point backwards, from the new path to the old one. If a move throws, the
-            // loop stops, no job is saved, and the earlier moves stay unrecorded.
-            job.Items.Add(new UndoItem
+            foreach (var plan in plans
+                         .Where(p => p.CanWrite)
+                         .OrderBy(p => p.Source.IsDirectory ? 1 : 0)
+                         .ThenByDescending(p => Depth(p.Source.FullPath)))
             {
-                From = dest,
-                To = plan.Source.FullPath,
-                Kind = plan.Source.IsDirectory ? "folder" : "file",
-            });
-        }
+                var dest = plan.NewFullPath;
+                if (plan.Source.IsDirectory)
+                    MoveDirectory(plan.Source.FullPath, dest);
+                else
+                    MoveFile(plan.Source.FullPath, dest);
 
-        if (job.Items.Count > 0) UndoStore.Save(job);
+                // Undo items point backwards, from the new path to the old one. If a move throws,
+                // the loop stops and the error reaches the caller, while the moves already done are
+                // still saved below so they can be undone.
+                job.Items.Add(new UndoItem
+                {
+                    From = dest,
+                    To = plan.Source.FullPath,
+                    Kind = plan.Source.IsDirectory ? "folder" : "file",
+                });
+            }
+        }
+        finally
+        {
+            if (job.Items.Count > 0) UndoStore.Save(job);
+        }
         return job;
     }
 

@@ -893,7 +893,7 @@ public partial class FilesToolView : UserControl
         if (ExpSize.IsChecked == true)
             fields |= ExportField.Size;
         if (ExpTime.IsChecked == true)
-            fields |= ExportField.WriteTime;
+            fields |= ExportField.LastWrite;
         return fields;
     }
 
