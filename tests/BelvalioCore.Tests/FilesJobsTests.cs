@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using Belvalio.Core.Files;
 
 namespace Belvalio.Core.Tests;
@@ -175,18 +174,6 @@ public sealed class FilesJobsTests : Sandbox
 
         Undo();
         Assert.Equal(before, File.GetLastWriteTime(path));
-    }
-
-    private string Zip(string name, params (string Entry, string Xml)[] parts)
-    {
-        var path = PathOf(name);
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        foreach (var (entry, xml) in parts)
-        {
-            using var w = new StreamWriter(zip.CreateEntry(entry).Open());
-            w.Write(xml);
-        }
-        return path;
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using Belvalio.Core;
 
 // AppPaths.Root is one static that most jobs read, so test classes run one after another.
@@ -20,6 +21,19 @@ public abstract class Sandbox : IDisposable
         var path = PathOf(relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, text);
+        return path;
+    }
+
+    /// <summary>A zip of text entries, the shape of a .docx or .xlsx.</summary>
+    protected string Zip(string name, params (string Entry, string Xml)[] parts)
+    {
+        var path = PathOf(name);
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        foreach (var (entry, xml) in parts)
+        {
+            using var w = new StreamWriter(zip.CreateEntry(entry).Open());
+            w.Write(xml);
+        }
         return path;
     }
 
