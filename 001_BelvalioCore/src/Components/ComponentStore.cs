@@ -222,7 +222,10 @@ namespace Belvalio.Core.Components
             // This flattens only when staging holds exactly one folder and no files, for example
             // "pkg/bin/tool.exe" becomes "bin/tool.exe".
             if (Directory.GetFiles(staging).Length != 0 || subdirs.Length != 1) return;
-            var root = subdirs[0];
+            // The folder is moved aside first, so an entry named like the folder itself, such as
+            // "ffmpeg/ffmpeg", has room to come up.
+            var root = subdirs[0] + ".flatten";
+            Directory.Move(subdirs[0], root);
             foreach (var item in Directory.GetFileSystemEntries(root))
             {
                 var name = Path.GetFileName(item);
