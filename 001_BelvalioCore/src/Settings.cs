@@ -46,6 +46,8 @@ public sealed class AppSettings
     public int UndoKeepDays { get; set; } = 30;
     /// <summary>Base URL of the cloud API.</summary>
     public string ApiBaseUrl { get; set; } = "https://service.example/api";
+    /// <summary>Address of the component feed (manifest.json and the archives): the official one, a mirror or a self-hosted feed.</summary>
+    public string FeedRoot { get; set; } = "https://updates.toolkit.example/releases/components";
     /// <summary>User muted the post-export "open folder?" prompt.</summary>
     public bool ExportOpenPromptMuted { get; set; }
     /// <summary>What that prompt does when muted: open the result folder automatically (true) or keep it closed (false).</summary>

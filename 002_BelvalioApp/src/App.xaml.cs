@@ -35,8 +35,8 @@ public partial class App : Application
         // Replaces the default client so requests go to the base URL from the loaded settings.
         Api = new ApiClient(Settings.ApiBaseUrl);
 
-        // 组件来自官网。
-        ComponentStore.FeedRoot = "https://updates.toolkit.example/releases/components";
+        // 组件来自设置里的地址，默认是官网。
+        ComponentStore.FeedRoot = Settings.FeedRoot;
 
         // 没有账号壳。直接让客户进入可用的工具箱。
         ShowMain(Guest());

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Belvalio.Stubs;
 
 namespace Belvalio.Core.Tests;
@@ -12,10 +10,7 @@ public sealed class ApiClientTests : IDisposable
 
     public ApiClientTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = Sandbox.FreePort();
         _server = new SignInServer(port);
         // As settings.json gives it: no trailing slash.
         _api = new ApiClient($"http://127.0.0.1:{port}/api");

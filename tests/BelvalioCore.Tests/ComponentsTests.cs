@@ -2,25 +2,15 @@ using Belvalio.Core.Components;
 
 namespace Belvalio.Core.Tests;
 
-public sealed class ComponentsTests : Sandbox
+public sealed class ComponentsTests : FeedSandbox
 {
-    private readonly LocalFeed _feed;
-
-    public ComponentsTests() => _feed = new LocalFeed(PathOf("feed"));
-
-    public override void Dispose()
-    {
-        _feed.Dispose();
-        base.Dispose();
-    }
-
     [Fact]
     public async Task ComponentIsDownloadedCheckedUnpackedAndRemoved()
     {
         var tool = Write("src/tool.sh", "#!/bin/sh\necho ok\n");
         var readme = Write("src/readme.txt", "about");
         // The archive wraps everything in one folder, which is flattened away.
-        _feed.Publish("demo", "bin/tool.sh", [("demo-1.0/bin/tool.sh", tool), ("demo-1.0/readme.txt", readme)]);
+        Feed.Publish("demo", "bin/tool.sh", [("demo-1.0/bin/tool.sh", tool), ("demo-1.0/readme.txt", readme)]);
         await ComponentStore.LoadManifestAsync();
         Assert.False(ComponentStore.IsReady("demo"));
 
@@ -42,7 +32,7 @@ public sealed class ComponentsTests : Sandbox
     [Fact]
     public async Task WrongHashIsRefusedAndNothingIsInstalled()
     {
-        _feed.Publish("demo", "readme.txt", [("readme.txt", Write("readme.txt"))], sha256: new string('0', 64));
+        Feed.Publish("demo", "readme.txt", [("readme.txt", Write("readme.txt"))], sha256: new string('0', 64));
         await ComponentStore.LoadManifestAsync();
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => ComponentStore.EnsureAsync("demo"));
@@ -54,7 +44,7 @@ public sealed class ComponentsTests : Sandbox
     [Fact]
     public async Task ArchiveReachingOutsideIsRefused()
     {
-        _feed.Publish("demo", "readme.txt", [("readme.txt", Write("readme.txt")), ("../escaped.txt", Write("evil.txt"))]);
+        Feed.Publish("demo", "readme.txt", [("readme.txt", Write("readme.txt")), ("../escaped.txt", Write("evil.txt"))]);
         await ComponentStore.LoadManifestAsync();
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => ComponentStore.EnsureAsync("demo"));

@@ -7,22 +7,12 @@ using SixLabors.ImageSharp;
 namespace Belvalio.Core.Tests;
 
 /// <summary>The Media tool's jobs through the "ffmpeg" component, installed from a local feed.</summary>
-public sealed class MediaJobsTests : Sandbox, IAsyncLifetime
+public sealed class MediaJobsTests : FeedSandbox, IAsyncLifetime
 {
-    private readonly LocalFeed _feed;
-
-    public MediaJobsTests() => _feed = new LocalFeed(PathOf("feed"));
-
     /// <summary>Debian's ffmpeg, published as the component the way the program downloads it.</summary>
-    public Task InitializeAsync() => _feed.Install(ComponentIds.Ffmpeg, "ffmpeg", ("ffmpeg/ffmpeg", "/usr/bin/ffmpeg"));
+    public Task InitializeAsync() => Install(ComponentIds.Ffmpeg, "ffmpeg", ("ffmpeg/ffmpeg", "/usr/bin/ffmpeg"));
 
     public Task DisposeAsync() => Task.CompletedTask;
-
-    public override void Dispose()
-    {
-        _feed.Dispose();
-        base.Dispose();
-    }
 
     /// <summary>Runs the machine's ffmpeg or ffprobe to make or measure clips; returns what it prints.</summary>
     private static string Tool(string name, params string[] args)

@@ -6,12 +6,8 @@ using SixLabors.ImageSharp.PixelFormats;
 namespace Belvalio.Core.Tests;
 
 /// <summary>The Repair tool's jobs through the "repair" component, installed from a local feed.</summary>
-public sealed class RepairJobsTests : Sandbox, IAsyncLifetime
+public sealed class RepairJobsTests : FeedSandbox, IAsyncLifetime
 {
-    private readonly LocalFeed _feed;
-
-    public RepairJobsTests() => _feed = new LocalFeed(PathOf("feed"));
-
     /// <summary>
     /// The component with the runner's stand-in, a model parameter file for it to be named, and a
     /// stand-in for u2netp.onnx with its shapes, input [1,3,320,320] and output [1,1,320,320]:
@@ -26,19 +22,13 @@ public sealed class RepairJobsTests : Sandbox, IAsyncLifetime
             ]);
         var u2netp = PathOf("u2netp.onnx");
         File.WriteAllBytes(u2netp, model);
-        return _feed.Install(ComponentIds.Repair, "realesrgan-ncnn-vulkan",
+        return Install(ComponentIds.Repair, "realesrgan-ncnn-vulkan",
             ("realesrgan-ncnn-vulkan", Path.Combine(AppContext.BaseDirectory, "stubs", "realesrgan-ncnn-vulkan")),
             ("u2netp.onnx", u2netp),
             ("models/realesrgan-x4plus.param", Write("x4plus.param")));
     }
 
     public Task DisposeAsync() => Task.CompletedTask;
-
-    public override void Dispose()
-    {
-        _feed.Dispose();
-        base.Dispose();
-    }
 
     [Fact]
     public void UpscaleMakesThePictureFourTimesAsLarge()

@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using Belvalio.Core;
 
 // AppPaths.Root is one static that most jobs read, so test classes run one after another.
@@ -12,6 +14,16 @@ public abstract class Sandbox : IDisposable
     protected readonly string Dir = Directory.CreateTempSubdirectory("belvalio-").FullName;
 
     protected Sandbox() => AppPaths.Root = Path.Combine(Dir, "appdata");
+
+    /// <summary>A port of 127.0.0.1 that nothing listens on, for a stand-in server.</summary>
+    internal static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 
     protected string PathOf(params string[] parts) => Path.Combine([Dir, .. parts]);
 
