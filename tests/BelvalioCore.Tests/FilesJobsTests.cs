@@ -84,7 +84,9 @@ public sealed class FilesJobsTests : Sandbox
         var csv = PathOf("list.csv");
         ListExport.WriteCsv(csv, files, ExportField.Name | ExportField.Location | ExportField.Size);
         var lines = File.ReadAllLines(csv);
-        Assert.Equal(["\uFEFF文件名,相对位置,大小", "plain.txt,本层,5 B", "\"with, comma \"\"q\"\".txt\",sub,1 B"], lines);
+        // One byte order mark, then 文 (E6 96 87).
+        Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF, 0xE6 }, File.ReadAllBytes(csv)[..4]);
+        Assert.Equal(["文件名,相对位置,大小", "plain.txt,本层,5 B", "\"with, comma \"\"q\"\".txt\",sub,1 B"], lines);
 
         var xls = PathOf("list.xls");
         ListExport.WriteExcel(xls, files, ExportField.FullPath | ExportField.Extension);
@@ -184,6 +186,11 @@ public sealed class FilesJobsTests : Sandbox
         var docx = Zip("report.docx", ("word/document.xml",
             $"<w:document {w}><w:body><w:p><w:r><w:t>季度</w:t></w:r><w:r><w:t>报告</w:t></w:r></w:p>" +
             "<w:p><w:r><w:t>收入</w:t><w:tab/><w:t>120</w:t></w:r></w:p></w:body></w:document>"));
+        // A text box: Word keeps it twice, in mc:Choice and in mc:Fallback, inside the paragraph that holds it.
+        const string box = "<w:txbxContent><w:p><w:r><w:t>框</w:t></w:r></w:p></w:txbxContent>";
+        var boxed = Zip("box.docx", ("word/document.xml",
+            $"<w:document {w} xmlns:mc=\"http://schemas.openxmlformats.org/markup-compatibility/2006\"><w:body><w:p><w:r><w:t>正文</w:t></w:r>" +
+            $"<w:r><mc:AlternateContent><mc:Choice>{box}</mc:Choice><mc:Fallback>{box}</mc:Fallback></mc:AlternateContent></w:r></w:p></w:body></w:document>"));
         const string s = "xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"";
         var xlsx = Zip("sheet.xlsx",
             ("xl/sharedStrings.xml", $"<sst {s}><si><t>姓名</t></si><si><r><t>张</t></r><r><t>三</t></r></si></sst>"),
@@ -192,6 +199,7 @@ public sealed class FilesJobsTests : Sandbox
 
         Assert.Equal("第一行\n合同编号 A-17", FileContent.Read(txt));
         Assert.Equal("季度报告\n收入\t120", FileContent.Read(docx));
+        Assert.Equal("正文\n框", FileContent.Read(boxed));
         Assert.Equal("姓名\t42\n张三\t备注", FileContent.Read(xlsx));
 
         Assert.False(FileContent.CanRead(PathOf("a.pdf")));

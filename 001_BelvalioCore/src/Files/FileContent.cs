@@ -14,6 +14,7 @@ public static class FileContent
 
     private static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
     private static readonly XNamespace S = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+    private static readonly XNamespace Mc = "http://schemas.openxmlformats.org/markup-compatibility/2006";
 
     public static bool CanRead(string path)
     {
@@ -41,11 +42,13 @@ public static class FileContent
         catch { return null; }
     }
 
-    /// <summary>正文的每个段落一行；制表符和换行照原样。</summary>
+    /// <summary>正文的每个段落一行，只取段落自己的字（文本框里的段落另起一行）；制表符和换行照原样。
+    /// 文本框在 mc:Fallback 里还有一份旧格式的副本，不再读。</summary>
     private static string ReadDocx(ZipArchive zip)
     {
         var doc = Load(zip, "word/document.xml") ?? throw new InvalidDataException("不是 Word 文档。");
-        var lines = doc.Descendants(W + "p").Select(p => string.Concat(p.Descendants().Select(e =>
+        var lines = doc.Descendants(W + "p").Where(p => !p.Ancestors(Mc + "Fallback").Any())
+            .Select(p => string.Concat(p.Descendants().Where(e => e.Ancestors(W + "p").First() == p).Select(e =>
             e.Name == W + "t" ? e.Value
             : e.Name == W + "tab" ? "\t"
             : e.Name == W + "br" || e.Name == W + "cr" ? "\n"

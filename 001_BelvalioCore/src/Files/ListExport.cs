@@ -23,12 +23,11 @@ public static class ListExport
     {
         var cols = Resolve(fields);
         var sb = new StringBuilder();
-        // Excel 认这个就知道中文，不会乱码。
-        sb.Append('\uFEFF');
         sb.AppendLine(string.Join(",", cols.Select(c => Csv(c.Header))));
         foreach (var f in files)
             sb.AppendLine(string.Join(",", cols.Select(c => Csv(c.Value(f)))));
-        // This overwrites any existing file at path.
+        // This overwrites any existing file at path. UTF8Encoding(true) writes the byte order mark:
+        // Excel 认这个就知道中文，不会乱码。
         File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
     }
 

@@ -19,7 +19,9 @@ internal static class PreviewBitmap
         // OnLoad reads the whole file during EndInit and releases it, so the source image can be
         // renamed or deleted while it is shown.
         image.CacheOption = BitmapCacheOption.OnLoad;
-        image.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
+        // IgnoreImageCache decodes the file anew, so a preview rewritten at the same address shows
+        // its new picture.
+        image.CreateOptions = BitmapCreateOptions.IgnoreColorProfile | BitmapCreateOptions.IgnoreImageCache;
         // When decodeWidth is 0 or less, the image is decoded at full size.
         if (decodeWidth > 0) image.DecodePixelWidth = decodeWidth;
         image.EndInit();
