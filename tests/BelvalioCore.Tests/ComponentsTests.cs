@@ -49,8 +49,21 @@ public sealed class ComponentsTests : FeedSandbox
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => ComponentStore.EnsureAsync("demo"));
         Assert.False(Directory.Exists(ComponentStore.InstallDir("demo")));
-        Assert.False(File.Exists(Path.Combine(AppPaths.Components, "escaped.txt")));
+        // The archive is unpacked in a staging folder under ComponentTemp, so "../" would land there.
+        Assert.False(File.Exists(Path.Combine(AppPaths.ComponentTemp, "escaped.txt")));
         await Assert.ThrowsAsync<InvalidOperationException>(() => ComponentStore.EnsureAsync("missing"));
+    }
+
+    [Fact]
+    public void IsolatedProcessRunsOnlyTheAppsOwnProgramsAndKillsThemOnTimeout()
+    {
+        Assert.Throws<InvalidOperationException>(() => IsolatedProcess.Run("/bin/sh", ["-c", "true"]));
+
+        var slow = Write("appdata/components/demo/slow.sh", "#!/bin/sh\n/bin/sleep 1\necho late > \"$0.late\"\n");
+        File.SetUnixFileMode(slow, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Assert.Throws<TimeoutException>(() => IsolatedProcess.Run(slow, [], timeout: 200));
+        Thread.Sleep(1500);
+        Assert.False(File.Exists(slow + ".late"));
     }
 
     /// <summary>Reports at once on the calling thread, unlike Progress, so the list is complete when the job returns.</summary>

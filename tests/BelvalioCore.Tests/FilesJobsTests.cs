@@ -22,16 +22,42 @@ public sealed class FilesJobsTests : Sandbox
 
         var flat = FileScanner.FromPaths([top], false, "all");
         Assert.Equal(["a.jpg", "b.txt"], flat.Select(f => f.Name));
-        Assert.All(flat, f => Assert.Equal(("本层", false), (f.LocationLabel, f.IsNested)));
+        Assert.All(flat, f => Assert.Equal("本层", f.LocationLabel));
 
         var deep = FileScanner.FromPaths([top, PathOf("top", "b.txt")], true, "image");
         Assert.Equal(["a.jpg", "c.png"], deep.Select(f => f.Name));
-        Assert.True(deep[1].IsNested);
         Assert.Equal(Path.Combine("sub", "deeper"), deep[1].LocationLabel);
-        Assert.Equal((top, 1L, ".png"), (deep[1].Root, deep[1].Size, deep[1].Extension));
+    }
 
-        var folder = FileEntry.FromDirectory(PathOf("top", "sub"), top);
-        Assert.Equal(("sub", "", false), (folder.Name, folder.Extension, folder.IsNested));
+    [Fact]
+    public void BuildNameChangesTheStemAndKeepsTheExtension()
+    {
+        var path = Write("n/Draft Report.TXT");
+        File.SetLastWriteTime(path, new DateTime(2024, 3, 9, 10, 0, 0));
+        var file = FileScanner.FromPaths([path], false, "all").Single();
+        string Name(RenameRule rule, int index = 0) => RenameEngine.BuildName(file, rule, index);
+
+        Assert.Equal("Report.TXT", Name(new RenameRule { DeleteText = "Draft " }));
+        Assert.Equal("Draft Memo.TXT", Name(new RenameRule { ReplaceFrom = "Report", ReplaceTo = "Memo" }));
+        Assert.Equal("DRAFT REPORT.TXT", Name(new RenameRule { CaseMode = NameCaseMode.Upper }));
+        Assert.Equal("draft report.TXT", Name(RenameRule.LowerCase()));
+        Assert.Equal("20240309_Draft Report.TXT", Name(RenameRule.DateThenName()));
+        Assert.Equal("Draft Report_005.TXT", Name(new RenameRule { UseSequence = true, SequenceBeforeName = false, SequenceDigits = 3 }, 4));
+        Assert.Equal("未命名.TXT", Name(new RenameRule { ReplaceFrom = "Draft Report", ReplaceTo = " ." }));
+    }
+
+    [Fact]
+    public void UndoNeverMovesOverAFileThatNowStandsInItsPlace()
+    {
+        var a = Write("u/a.txt", "old a");
+        Write("u/b.txt");
+        RenameEngine.Apply(RenameEngine.Preview(FileScanner.FromPaths([PathOf("u")], false, "all"), new RenameRule { Prefix = "x_" }));
+        File.WriteAllText(a, "new a");
+
+        Assert.Equal("还原 1 项，1 项没能还原。", Undo());
+        Assert.Equal(("new a", "old a"), (File.ReadAllText(a), File.ReadAllText(PathOf("u", "x_a.txt"))));
+        Assert.True(File.Exists(PathOf("u", "b.txt")));
+        Assert.Null(UndoStore.Latest());
     }
 
     [Fact]

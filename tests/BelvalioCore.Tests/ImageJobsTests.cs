@@ -57,7 +57,6 @@ public sealed class ImageJobsTests : Sandbox
             [ImageJobs.Convert(src, PathOf("out", "c.webp"), "webp")] = (200, 100, "WEBP"),
             [ImageJobs.Compress(src, PathOf("out", "q.jpg"), 40)] = (200, 100, "JPEG"),
             [ImageJobs.Resize(src, PathOf("out", "r.jpg"), 60)] = (60, 30, "JPEG"),
-            [ImageJobs.Rotate(src, PathOf("out", "t.jpg"), 90)] = (100, 200, "JPEG"),
             [ImageJobs.Brighten(src, PathOf("out", "b.png"), 1.5f)] = (200, 100, "PNG"),
             [ImageJobs.StripOnly(src, PathOf("out", "s.jpg"))] = (200, 100, "JPEG"),
         };

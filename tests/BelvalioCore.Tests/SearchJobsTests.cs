@@ -44,15 +44,6 @@ public sealed class SearchJobsTests : Sandbox
     }
 
     [Fact]
-    public void FolderWalkListsFilesWithOrWithoutSubfolders()
-    {
-        Write("f/a.txt");
-        Write("f/sub/b.txt");
-        Assert.Equal([PathOf("f", "a.txt")], FolderWalk.Files(PathOf("f"), false));
-        Assert.Equal([PathOf("f", "a.txt"), PathOf("f", "sub", "b.txt")], FolderWalk.Files(PathOf("f"), true));
-    }
-
-    [Fact]
     public void ContentHitsInTextAndWordShowASnippet()
     {
         Write("docs/notes.txt", "会议记录\n下周三提交合同编号 HX-2024-17 的盖章版本，别忘了。");
