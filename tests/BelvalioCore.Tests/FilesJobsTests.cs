@@ -75,6 +75,8 @@ public sealed class FilesJobsTests : Sandbox
         var same = RenameEngine.Preview(files, new RenameRule { ReplaceFrom = "a", ReplaceTo = "b" });
         Assert.Equal("名单里重名", same.Single(p => p.Source.Name == "a.txt").Status);
         Assert.Equal("无变化", RenameEngine.Preview(files, new RenameRule()).First().Status);
+        var folder = FileEntry.FromDirectory(Directory.CreateDirectory(PathOf("r", "keep")).FullName, PathOf("r"));
+        Assert.Equal("目标已存在", RenameEngine.Preview([folder], new RenameRule { Suffix = ".md" }).Single().Status);
 
         var job = RenameEngine.Apply(plans);
         Assert.Equal(3, job.Items.Count);

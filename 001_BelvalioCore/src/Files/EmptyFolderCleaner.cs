@@ -13,7 +13,10 @@ public static class EmptyFolderCleaner
         var found = new List<string>();
 
         IEnumerable<string> dirs;
-        try { dirs = Directory.EnumerateDirectories(root, "*", SearchOption.AllDirectories); }
+        // Subfolders that can't be read are skipped as the walk reaches them, so one such folder
+        // doesn't end the whole scan.
+        var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
+        try { dirs = Directory.EnumerateDirectories(root, "*", options); }
         catch { return Array.Empty<string>(); }
 
         foreach (var d in dirs)

@@ -173,7 +173,7 @@ public static class RenameEngine
         // A case-only rename points at the same entry, so it doesn't count as an existing target.
         if (string.Equals(dest, source, StringComparison.OrdinalIgnoreCase)) return false;
         if (!isDirectory) return File.Exists(dest) || Directory.Exists(dest);
-        return Directory.Exists(dest);
+        return Directory.Exists(dest) || File.Exists(dest);
     }
 
     private static void MoveFile(string source, string dest)
