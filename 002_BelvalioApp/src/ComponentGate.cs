@@ -65,6 +65,9 @@ public partial class ComponentProgressWindow : Window
         // The download starts only once the window has loaded, so the progress handler can update
         // controls that already exist.
         Loaded += async (_, _) => await RunAsync();
+        // The title bar's close button cancels like the Cancel button; the window closes once the
+        // download has stopped and DialogResult is set.
+        Closing += (_, e) => { if (DialogResult is null) { e.Cancel = true; _cts.Cancel(); } };
     }
 
     private async Task RunAsync()

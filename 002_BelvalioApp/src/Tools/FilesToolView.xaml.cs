@@ -763,10 +763,11 @@ public partial class FilesToolView : UserControl
             var job = RenameEngine.Apply(_plans);
             if (_mixedMode)
             {
-                _mixed.Clear();
                 // In mixed mode the stored list holds old paths, which no longer exist after
-                // renaming; renamed entries are swapped for their new paths.
-                _mixed.AddRange(_plans.Select(p => p.CanWrite ? p.NewFullPath : p.Source.FullPath));
+                // renaming; renamed entries are swapped for their new paths, and the rest stay.
+                var renamed = _plans.Where(p => p.CanWrite).ToDictionary(p => p.Source.FullPath, p => p.NewFullPath, StringComparer.OrdinalIgnoreCase);
+                for (var i = 0; i < _mixed.Count; i++)
+                    if (renamed.TryGetValue(Path.GetFullPath(_mixed[i]), out var now)) _mixed[i] = now;
             }
 
             RebuildListing(checkedBefore);
@@ -1444,10 +1445,9 @@ public partial class FilesToolView : UserControl
         {
             var result = FolderFactory.Create(_currentDir, names, AlsoEmptyFile.IsChecked == true);
             ShowUndoIfAny();
-            // After the pane is hidden on this tab the listing is not shown, so it is rebuilt only
-            // when visible.
-            if (!_browseHidden)
-                RebuildListing();
+            // The listing is rebuilt even while the pane is hidden on this tab, so the new folders
+            // are there when another tab shows it.
+            RebuildListing();
 
             // Nothing created, nothing already there, and some names skipped: the folder is not
             // writable or no names are usable.

@@ -133,8 +133,9 @@ public partial class MediaToolView : UserControl
         if (window is null || !await ComponentGate.EnsureAsync(window, "ffmpeg")) return;
 
         var job = CurrentJob();
-        // Text boxes are read here on the UI thread because the background task below cannot touch
-        // WPF controls.
+        // Text boxes and the list are read here on the UI thread because the background task below
+        // cannot touch WPF controls, and Clear or Add may change the list while it runs.
+        var files = _files.ToList();
         var start = StartBox.Text;
         var len = LenBox.Text;
         try
@@ -147,10 +148,10 @@ public partial class MediaToolView : UserControl
                     // Concat joins the files in list order, top to bottom, and writes one output
                     // next to the first file. With fewer than two files it still runs; only the
                     // plan text asks for two.
-                    _lastSaved = MediaJobs.Concat(_files.Select(f => f.Path).ToList(), OutputLocator.Sibling(_files[0].Path, "_拼接", ".mp4"));
+                    _lastSaved = MediaJobs.Concat(files.Select(f => f.Path).ToList(), OutputLocator.Sibling(files[0].Path, "_拼接", ".mp4"));
                     return;
                 }
-                foreach (var f in _files)
+                foreach (var f in files)
                 {
                     // Each file overwrites _lastSaved, so after a batch only the last result is
                     // revealed. A failure on one file stops the loop, and later files are not

@@ -94,6 +94,7 @@ public partial class RepairToolView : UserControl
         // A new selection drops the old preview, so the compare view never pairs one picture with
         // another picture's result.
         _previewPath = null;
+        _before = null;
         if (FileList.SelectedItem is not FilePick pick)
         {
             Stage.SetEmpty("把要修的图拖进来", "先生成预览，看清效果再保存。");
@@ -153,6 +154,9 @@ public partial class RepairToolView : UserControl
                 if (job == "cutbg") RepairJobs.CutBackground(pick.Path, dest);
                 else RepairJobs.Upscale(pick.Path, dest);
             });
+            // A picture chosen while the job ran has its own stage now; this result belongs to
+            // the old one.
+            if (FileList.SelectedItem != pick) return;
             if (!File.Exists(dest))
             {
                 Status("预览没有生成出来。");

@@ -20,6 +20,6 @@ internal static class ShellReveal
         // folder is gone too.
         var folder = Directory.Exists(path) ? path : Path.GetDirectoryName(path);
         if (folder is { Length: > 0 } && Directory.Exists(folder))
-            Process.Start(new ProcessStartInfo("explorer.exe", folder) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = true });
     }
 }
