@@ -14,15 +14,15 @@ namespace Belvalio.Core.Components
     /// <summary>可选组件的固定名字：ffmpeg 等庞然大物，装软件时不背着它们。</summary>
     public static class ComponentIds
     {
-        public const string Ffmpeg = "ffmpeg"; // 音视频/场景检测/抽帧，草图 1~10
-        public const string Ocr = "ocr"; // Tesseract + 适配器，草图 25（中文）
-        public const string Detect = "detect"; // YOLOv8n 权重 + ONNX Runtime 本体，草图 14~23（路径辅助）
-        public const string Repair = "repair"; // realesrgan-ncnn-vulkan + 适配器，草图 26
+        public const string Ffmpeg = "ffmpeg"; // 音视频/场景检测/抽帧
+        public const string Ocr = "ocr"; // Tesseract + 适配器（中文）
+        public const string Detect = "detect"; // YOLOv8n 权重 + ONNX Runtime 本体
+        public const string Repair = "repair"; // realesrgan-ncnn-vulkan + 适配器
     }
 
-    /// <summary>草图 37-1~37-4：可选组件清单 + 下载 + 后验兼容 + 一键回退基础版。
+    /// <summary>可选组件：清单 + 下载 + 后验兼容 + 一键回退基础版。
     /// 软件只检查固定清单，不扫描清单外程序或缓存；组件没装时在呼叫点自己提示，不打断别的功能。
-    /// 所有路径出自 <see cref="AppPaths"/>，不自行拼路径、不写系统目录（第一条红线）。</summary>
+    /// 所有路径出自 <see cref="AppPaths"/>，不自行拼路径、不写系统目录。</summary>
     public static class ComponentStore
     {
         /// <summary>最后一次检查成功读到的清单；比下载区里散落的文件名、版本猜测更可靠。</summary>
@@ -93,7 +93,7 @@ namespace Belvalio.Core.Components
             return LastManifest = m;
         }
 
-        /// <summary>草图 37-2：下载 → 校验 SHA256 → 解压到暂存区 → 原子换入。
+        /// <summary>下载 → 校验 SHA256 → 解压到暂存区 → 原子换入。
         /// 已装好就直接返回；装到一半失败不会留下半截组件（预检永远看不到坏副本）。</summary>
         public static async Task EnsureAsync(string id, IProgress<ComponentProgress>? progress = null,
             CancellationToken cancel = default)
@@ -149,7 +149,7 @@ namespace Belvalio.Core.Components
             if (!IsReady(id)) throw new InvalidOperationException("组件解开后找不到可用文件。");
         }
 
-        /// <summary>草图 37-4：要拿掉组件就整个目录删掉。</summary>
+        /// <summary>要拿掉组件就整个目录删掉。</summary>
         public static void Remove(string id)
         {
             var dir = InstallDir(id);
@@ -184,7 +184,7 @@ namespace Belvalio.Core.Components
             return Convert.ToHexString(SHA256.HashData(file)).ToLowerInvariant();
         }
 
-        /// <summary>草图 37-2「解压到暂存区」：逐条目拼目标路径，拼完做沙盒校验——
+        /// <summary>「解压到暂存区」：逐条目拼目标路径，拼完做沙盒校验——
         /// 带 ZipSlip（"../"）的包拿不到软件目录外的任何东西。</summary>
         private static void ExtractSafe(string zip, string dest)
         {

@@ -6,9 +6,9 @@ using System.Text;
 
 namespace Belvalio.Core.Components
 {
-    /// <summary>草图 37-3 预检第 5 条 / 内嵌运行页「隔离运行」的落地：
+    /// <summary>「隔离运行」的落地：
     /// 组件程序只服务后台，作为子进程带上软件自己的 PATH 和临时夹运行，
-    /// 不安装全局软件、不接管系统文件关联、不写系统目录（第一条红线）。</summary>
+    /// 不安装全局软件、不接管系统文件关联、不写系统目录。</summary>
     public sealed class ProcessResult
     {
         public int ExitCode { get; init; }

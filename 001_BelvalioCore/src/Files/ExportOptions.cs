@@ -2,7 +2,7 @@ using System;
 
 namespace Belvalio.Core.Files
 {
-    /// <summary>草图 8-3 可复用字段：填什么就出什么，空表示软件继续按原表格那套用。</summary>
+    /// <summary>可复用字段：填什么就出什么，空表示软件继续按原表格那套用。</summary>
     [Flags]
     public enum ExportField
     {
