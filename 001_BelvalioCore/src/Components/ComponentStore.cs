@@ -29,8 +29,7 @@ namespace Belvalio.Core.Components
         public static ComponentManifest? LastManifest { get; private set; }
 
         /// <summary>组件目录里的清单地址。需要指向镜像或自托管地址时，设置这个静态入口。</summary>
-        public static string FeedRoot { get; set; } =
-            "https://components.example/releases/components";
+        public static string FeedRoot { get; set; } = DefaultFeed;
 
         public const string DefaultFeed = "https://components.example/releases/components";
 
@@ -266,8 +265,8 @@ namespace Belvalio.Core.Components
         /// <summary>清单没给 entry 时，按组件约定找主文件。</summary>
         private static string GuessEntry(string id) => id switch
         {
-            "ffmpeg" => "ffmpeg.exe",
-            "repair" => "realesrgan-ncnn-vulkan.exe",
+            ComponentIds.Ffmpeg => "ffmpeg.exe",
+            ComponentIds.Repair => "realesrgan-ncnn-vulkan.exe",
             _ => "",
         };
     }

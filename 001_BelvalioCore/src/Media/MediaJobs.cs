@@ -13,7 +13,7 @@ public static class MediaJobs
     /// </summary>
     public static string ExtractMp3(string source, string dest)
     {
-        ProcessResult result = IsolatedProcess.Run(ComponentStore.RequireEntry("ffmpeg"), new[]
+        ProcessResult result = IsolatedProcess.Run(ComponentStore.RequireEntry(ComponentIds.Ffmpeg), new[]
         {
             "-y", "-i", source, "-vn", "-acodec", "libmp3lame", "-q:a", "2", dest
         }, timeout: RunTimeout);
@@ -28,7 +28,7 @@ public static class MediaJobs
     {
         // The +faststart flag moves the index to the front so playback can start before the whole
         // file loads.
-        ProcessResult result = IsolatedProcess.Run(ComponentStore.RequireEntry("ffmpeg"), new[]
+        ProcessResult result = IsolatedProcess.Run(ComponentStore.RequireEntry(ComponentIds.Ffmpeg), new[]
         {
             "-y", "-i", source, "-c:v", "libx264", "-c:a", "aac", "-movflags", "+faststart", dest
         }, timeout: RunTimeout);
@@ -45,7 +45,7 @@ public static class MediaJobs
     {
         // Putting -ss before -i seeks the input. With stream copy the cut starts at a keyframe, so
         // it may begin before the requested time.
-        ProcessResult result = IsolatedProcess.Run(ComponentStore.RequireEntry("ffmpeg"), new[]
+        ProcessResult result = IsolatedProcess.Run(ComponentStore.RequireEntry(ComponentIds.Ffmpeg), new[]
         {
             "-y", "-ss", start, "-i", source, "-t", duration, "-c", "copy", dest
         }, timeout: RunTimeout);
@@ -58,7 +58,7 @@ public static class MediaJobs
 
     public static string Frame(string source, string dest, string at)
     {
-        ProcessResult result = IsolatedProcess.Run(ComponentStore.RequireEntry("ffmpeg"), new[]
+        ProcessResult result = IsolatedProcess.Run(ComponentStore.RequireEntry(ComponentIds.Ffmpeg), new[]
         {
             "-y", "-ss", at, "-i", source, "-frames:v", "1", dest
         }, timeout: RunTimeout);
@@ -72,7 +72,7 @@ public static class MediaJobs
     /// <summary>Joins sources through the concat demuxer. Requires matching codecs.</summary>
     public static string Concat(IReadOnlyList<string> sources, string dest)
     {
-        string ffmpeg = ComponentStore.RequireEntry("ffmpeg");
+        string ffmpeg = ComponentStore.RequireEntry(ComponentIds.Ffmpeg);
         // A random 8-character suffix keeps parallel joins from sharing a list file.
         string listFile = Path.Combine(AppPaths.ComponentTemp, "concat-" + Guid.NewGuid().ToString("N")[..8] + ".txt");
         AppPaths.Ensure();

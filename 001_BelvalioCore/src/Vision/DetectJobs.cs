@@ -22,7 +22,7 @@ public static class DetectJobs
     {
         try
         {
-            var file = ComponentStore.RequireFile("detect", "coco-zh.txt");
+            var file = ComponentStore.RequireFile(ComponentIds.Detect, "coco-zh.txt");
             var list = File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
             // A label file with fewer than 80 non-blank lines is treated as incomplete and the
             // built-in names are used.
@@ -52,7 +52,7 @@ public static class DetectJobs
 
         public Session()
         {
-            var model = ComponentStore.RequireFile("detect", "yolov8n.onnx");
+            var model = ComponentStore.RequireFile(ComponentIds.Detect, "yolov8n.onnx");
             // One thread per session keeps each detection light; batches gain speed by reusing the
             // session, not by parallel ops.
             using var options = new SessionOptions { IntraOpNumThreads = 1, InterOpNumThreads = 1 };

@@ -22,7 +22,7 @@ public sealed class OcrSession : IDisposable
 
     public OcrSession()
     {
-        string data = ComponentStore.InstallDir("ocr");
+        string data = ComponentStore.InstallDir(ComponentIds.Ocr);
         // Only the Chinese pack is checked before loading; a missing English pack surfaces from
         // the engine constructor instead.
         if (!File.Exists(IOPath.Combine(data, "chi_sim.traineddata")))

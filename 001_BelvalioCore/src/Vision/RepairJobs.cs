@@ -26,7 +26,7 @@ public static class RepairJobs
     public static string Upscale(string source, string dest)
     {
         // Throws before any output folder is created when the repair component is absent.
-        string repair = ComponentStore.RequireEntry("repair");
+        string repair = ComponentStore.RequireEntry(ComponentIds.Repair);
         IODirectory.CreateDirectory(IOPath.GetDirectoryName(dest)!);
 
         // An empty name leaves out -n, so the runner picks its own default model.
@@ -50,7 +50,7 @@ public static class RepairJobs
     public static string CutBackground(string source, string dest)
     {
         // The model is loaded anew on each call; nothing is cached between images.
-        string model = ComponentStore.RequireFile("repair", "u2netp.onnx");
+        string model = ComponentStore.RequireFile(ComponentIds.Repair, "u2netp.onnx");
         const int size = 320;   // the model's input size
 
         using var runtime = new InferenceSession(model);
@@ -119,7 +119,7 @@ public static class RepairJobs
     {
         // The first known model whose parameters are installed, in the models folder
         // or beside the runner; empty when none is.
-        string home = ComponentStore.InstallDir("repair");
+        string home = ComponentStore.InstallDir(ComponentIds.Repair);
         // Candidates are tried in this order, and the first match wins.
         foreach (string candidate in new[] { "realesrgan-x4plus", "realesr-animevideov3-x4", "realesrgan-x4plus-anime" })
         {

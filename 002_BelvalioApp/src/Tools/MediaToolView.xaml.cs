@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using Belvalio.Core;
+using Belvalio.Core.Components;
 using Belvalio.Core.Imaging;
 using Belvalio.Core.Media;
 
@@ -103,7 +104,7 @@ public partial class MediaToolView : UserControl
         var window = Window.GetWindow(this);
         // The ffmpeg component must be ready before any job runs. If it is not, the page returns
         // without a status message.
-        if (window is null || !await ComponentGate.EnsureAsync(window, "ffmpeg")) return;
+        if (window is null || !await ComponentGate.EnsureAsync(window, ComponentIds.Ffmpeg)) return;
         try
         {
             Status("正在抽这一帧…");
@@ -130,7 +131,7 @@ public partial class MediaToolView : UserControl
     {
         if (_files.Count == 0) { Status("先添加文件。"); return; }
         var window = Window.GetWindow(this);
-        if (window is null || !await ComponentGate.EnsureAsync(window, "ffmpeg")) return;
+        if (window is null || !await ComponentGate.EnsureAsync(window, ComponentIds.Ffmpeg)) return;
 
         var job = CurrentJob();
         // Text boxes and the list are read here on the UI thread because the background task below

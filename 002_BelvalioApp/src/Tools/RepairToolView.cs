@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using Belvalio.Core;
+using Belvalio.Core.Components;
 using Belvalio.Core.Imaging;
 using Belvalio.Core.Vision;
 
@@ -136,7 +137,7 @@ public partial class RepairToolView : UserControl
         var owner = Window.GetWindow(this);
         // Every action that processes pictures first makes sure the "repair" component is
         // available, and stops silently if it is not.
-        if (owner is null || !await ComponentGate.EnsureAsync(owner, "repair")) return;
+        if (owner is null || !await ComponentGate.EnsureAsync(owner, ComponentIds.Repair)) return;
 
         var job = CurrentJob();
         try
@@ -186,7 +187,7 @@ public partial class RepairToolView : UserControl
             return;
         }
         var owner = Window.GetWindow(this);
-        if (owner is null || !await ComponentGate.EnsureAsync(owner, "repair")) return;
+        if (owner is null || !await ComponentGate.EnsureAsync(owner, ComponentIds.Repair)) return;
         try
         {
             var saved = await WriteOne(pick.Path, CurrentJob());
@@ -208,7 +209,7 @@ public partial class RepairToolView : UserControl
             return;
         }
         var owner = Window.GetWindow(this);
-        if (owner is null || !await ComponentGate.EnsureAsync(owner, "repair")) return;
+        if (owner is null || !await ComponentGate.EnsureAsync(owner, ComponentIds.Repair)) return;
 
         var job = CurrentJob();
         var ok = 0;

@@ -11,6 +11,7 @@ using System.Windows.Threading;
 using Docnet.Core;
 using Docnet.Core.Models;
 using Microsoft.Win32;
+using Belvalio.Core.Components;
 using Belvalio.Core.Files;
 using Belvalio.Core.Vision;
 using ImgMedia = System.Windows.Media.Imaging;
@@ -78,9 +79,9 @@ public partial class SearchToolView : UserControl
 
         var owner = Window.GetWindow(this);
         // 组件齐了之后才真正开始，检查时用户不会以为已经在搜了。
-        if (byText && (owner == null || !await ComponentGate.EnsureAsync(owner, "ocr")))
+        if (byText && (owner == null || !await ComponentGate.EnsureAsync(owner, ComponentIds.Ocr)))
             byText = false;
-        if (byObject && (owner == null || !await ComponentGate.EnsureAsync(owner, "detect")))
+        if (byObject && (owner == null || !await ComponentGate.EnsureAsync(owner, ComponentIds.Detect)))
             byObject = false;
         // Checked again because the component checks above may have turned off the last remaining
         // mode.
