@@ -476,7 +476,6 @@ public partial class FilesToolView : UserControl
             if (bmp is not null && seq == _listSeq)
             {
                 row.Thumb = bmp;
-                bmp = null;
             }
         }
     }
@@ -1065,7 +1064,7 @@ public partial class FilesToolView : UserControl
         }
     }
 
-    // ============ 做表 ============
+    // ============ 建夹 ============
 
     private void OnNameListText(object sender, TextChangedEventArgs e)
     {
@@ -1498,8 +1497,8 @@ public partial class FilesToolView : UserControl
     private void ShowUndoIfAny()
     {
         var job = UndoStore.Latest();
-        UndoRenameBtn.Visibility = job is null ? Visibility.Collapsed : Visibility.Visible;
-        UndoRenameBtn.Content = job is null ? "撤销上一步" : "撤销「" + job.Title + "」";
+        UndoLastBtn.Visibility = job is null ? Visibility.Collapsed : Visibility.Visible;
+        UndoLastBtn.Content = job is null ? "撤销上一步" : "撤销「" + job.Title + "」";
     }
 
     // ============ 名单文件 ============
