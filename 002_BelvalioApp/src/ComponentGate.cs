@@ -42,8 +42,7 @@ internal static class ComponentGate
         var w = new ComponentProgressWindow(id, title) { Owner = owner };
         // Returns true only when the progress window sets DialogResult to true after a finished
         // download; cancel or failure returns false.
-        var ok = w.ShowDialog() == true;
-        return ok;
+        return w.ShowDialog() == true;
     }
 
     private static string Short(string text) => text.Length > 160 ? text[..157] + "…" : text;

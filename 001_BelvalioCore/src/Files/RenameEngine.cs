@@ -49,7 +49,7 @@ public static class RenameEngine
                 status = "无变化";
             else if (counts[source.Directory + "\0" + newName] > 1)
                 status = "名单里重名";
-            else if (ExistsOther(dest, source.FullPath, source.IsDirectory))
+            else if (ExistsOther(dest, source.FullPath))
                 status = "目标已存在";
             else
             {
@@ -168,12 +168,11 @@ public static class RenameEngine
 
     // ---- 真去改 ----
 
-    private static bool ExistsOther(string dest, string source, bool isDirectory)
+    private static bool ExistsOther(string dest, string source)
     {
         // A case-only rename points at the same entry, so it doesn't count as an existing target.
         if (string.Equals(dest, source, StringComparison.OrdinalIgnoreCase)) return false;
-        if (!isDirectory) return File.Exists(dest) || Directory.Exists(dest);
-        return Directory.Exists(dest) || File.Exists(dest);
+        return File.Exists(dest) || Directory.Exists(dest);
     }
 
     private static void MoveFile(string source, string dest)

@@ -25,7 +25,7 @@ public sealed class FilesBrowseRow : INotifyPropertyChanged {
 
     /// <summary>卡片标题——只显示文件名/文件夹名。</summary>
     public string Name => IsFolder
-        ? System.IO.Path.GetFileName(Path.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar))!
+        ? System.IO.Path.GetFileName(Path.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar))
         : System.IO.Path.GetFileName(Path);
 
     /// <summary>缩略图。先放空再异步填上，让扫描立刻返回、不被解码阻塞。</summary>

@@ -48,7 +48,7 @@ public partial class SearchToolView : UserControl
 
     private void OnQueryKey(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        if (e.Key == System.Windows.Input.Key.Enter) RunSearch(sender!, e);
+        if (e.Key == System.Windows.Input.Key.Enter) RunSearch(sender, e);
     }
 
     private void StopSearch(object sender, RoutedEventArgs e) => _cts?.Cancel();
@@ -214,7 +214,7 @@ public partial class SearchToolView : UserControl
             var tasks = new List<Task>();
             if (byText) tasks.Add(Task.Run(() => SearchImageText(images, query, token, buffer, ocrDop), token));
             if (byObject && labels != null && classes != null)
-                tasks.Add(Task.Run(() => SearchImageObjects(images, labels, classes!, token, buffer, detDop), token));
+                tasks.Add(Task.Run(() => SearchImageObjects(images, labels, classes, token, buffer, detDop), token));
             // Both image modes run at the same time, and the flush below waits until both have
             // finished.
             WaitSearch(tasks, token);
